@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using Xunit;
 
@@ -19,6 +20,30 @@ namespace miniCPF.Tests
         {
             Assert.Equal(77.0, MTS.parse(new byte[] { 0x01, 0x2C, 0xC8 }), 9);
             Assert.Equal(77.0, MTS.parse(new byte[] { 0x81, 0x2C, 0xC8 }), 9);
+        }
+
+        [Fact]
+        public void DghFilterFollowsAPressureStep()
+        {
+            using var run = new FloatRun();
+            int steady = run.WaitFor("DGH Message", 30, run.WaitFor("CPF State") + 7);
+            run.Set("dgh-reading", "5.137"); // pressure up about 1 from about 0
+            string[] before = run.Output[steady].Split('\t');
+            int step = run.WaitFor(line => line.Contains("DGH Message") && line.Split('\t')[4] != before[4], 10, steady, "the step");
+            string[] after = run.Output[step].Split('\t');
+            double p0 = Field(before, 4), d = Field(after, 4) - p0;
+            // One sample into the 7-sample window: the newest tap alone sees the rise, so the
+            // filtered velocity is negative (sinking), as is the one-step difference.
+            Assert.Equal(-0.090171043318574 * d, Field(after, 20), 5);
+            Assert.Equal(-d, Field(after, 21), 5);
+            Assert.Equal(p0 + d / 7, Field(after, 23), 5);
+            Assert.Equal(d * d / 7, Field(after, 24), 5);
+            run.Exit();
+        }
+
+        static double Field(string[] row, int index)
+        {
+            return double.Parse(row[index], CultureInfo.InvariantCulture);
         }
     }
 }

@@ -1,0 +1,106 @@
+using System;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+[assembly: CollectionBehavior(MaxParallelThreads = 6)]
+
+namespace miniCPF.Tests
+{
+    // One test a job (shared/jobs.md), each through the README's start command and its stand-ins.
+    public class StartUpTests
+    {
+        [Fact]
+        public void StartUpWritesHeaderAndSettings_CommandsAreLogged_ExitClosesTheFile()
+        {
+            using var run = new FloatRun();
+            run.WaitFor("CPF State");
+            run.Send("Hello");
+            int hello = run.WaitFor("Processing Console Command: Hello");
+            run.WaitFor("CPF State", 10, hello);
+            run.Exit();
+
+            string log = run.Log();
+            Assert.StartsWith("Date\tTime\tState\tComment\tPressure\tBel Pos\tBatt Volt\t", log);
+            Assert.Contains("\tSM Not Running  \tFile Name = SD/\\", log);
+            Assert.Contains("\tVolume Total Size:     ", log);
+            Assert.Contains("\tPlatVel/Depth PID K = 80  0.6\t", log);
+            Assert.Contains("\tPlatVel/Depth PID uHigh = 50  50\t", log);
+            Assert.Contains("\tTarget anchor depth = 7  \t", log);
+            Assert.Contains("\tProcessing Console Command: Hello\t", log);
+            Assert.Contains("\tProcessing Console Command: exit\t", log);
+            // The state loop wrote its rows until the end, and the file was closed whole.
+            Assert.Matches(@"\tSOSetBellows    \tCPF State,depthTableNum = 0,", log);
+            Assert.Matches(@"\tExit            \tCPF State,[^\n]*\n$", log);
+            Assert.Equal(0, run.JogVelocities()[0]);
+        }
+    }
+
+    public class SurfaceTests
+    {
+        [Fact]
+        public void SurfaceSequenceSetsTheBellows_AndGoAndReadingsReachDescend()
+        {
+            using var run = new FloatRun();
+            run.Bellows(80);
+            FloatRun.WaitUntil(() => run.JogVelocities().Contains(-40000), 20, "SOSetBellows to retract");
+            run.Bellows(75);
+            FloatRun.WaitUntil(() => run.JogVelocities().Contains(40000), 10, "SOSetBellows to extend");
+            run.Bellows(77);
+            run.ReachDescend();
+            run.Exit();
+
+            Assert.Equal(new[] { "SM Not Running", "Initialize", "SOSetBellows", "PreMissionDelay", "SurfaceOps", "ABSetBellows", "AB Retract", "Descend", "Exit" },
+                FloatRun.States(run.Output));
+            int[] jv = run.JogVelocities();
+            int retract = Array.IndexOf(jv, -40000), extend = Array.IndexOf(jv, 40000);
+            int abSet = Array.IndexOf(jv, -20000), abRetract = Array.IndexOf(jv, -1000);
+            Assert.True(0 < retract && retract < extend && extend < abSet && abSet < abRetract, string.Join(" ", jv));
+        }
+    }
+
+    public class DescendTests
+    {
+        [Fact]
+        public void DescendDrivesTheMotorThroughTheVelocityPid_AndParksAtTheTableDepth()
+        {
+            using var run = new FloatRun();
+            run.ReachDescend();
+            // Down at the table's speed: once the pressure has been steady a while the PID
+            // retracts, and the Elmo is sent the loop's counts a second.
+            int pid = run.WaitFor(line => line.Contains("Vel PID Values") && line.Split('\t')[31].StartsWith("-"), 40, 0, "the PID to retract");
+            string[] row = run.Output[pid].Split('\t');
+            double setPoint = double.Parse(row[25]), u = double.Parse(row[31]), uCPS = double.Parse(row[32]);
+            Assert.Equal(-0.05, setPoint);
+            Assert.Equal((int)(u * 2000), (int)uCPS);
+            FloatRun.WaitUntil(() => run.JogVelocities().Contains((int)uCPS), 5, "the PID's counts at the Elmo");
+
+            run.Set("dgh-reading", "14.42"); // pressure 7.0, the descend table's depth
+            int park = run.WaitFor("Starting park period = 00:05:00");
+            run.WaitFor("parked,stop,", 5, park);
+            run.Exit();
+        }
+    }
+
+    public class EmergencyTests
+    {
+        [Theory]
+        [InlineData("mts-mm", "65", "Bellows position exceeds limits")]
+        [InlineData("dgh-reading", "40", "Current depth exceeds max pressure")]
+        public void FaultStopsTheMotorAndHoldsTheBellowsInEmergencyAscend(string reading, string value, string fault)
+        {
+            using var run = new FloatRun();
+            run.WaitFor("SurfaceOps");
+            run.Set(reading, value);
+            int logged = run.WaitFor(fault);
+            run.WaitFor("EmergencyAscend \tCPF State", 5, logged);
+            // Bellows under 99 mm: extend until it is held at 99 to 101 mm.
+            FloatRun.WaitUntil(() => run.JogVelocities().Contains(40000), 5, "the bellows to extend");
+            // While a fault stands, each record re-enters EmergencyAscend over an EXIT.
+            run.Bellows(100);
+            run.Set("dgh-reading", "3.59");
+            run.Exit();
+            Assert.Contains("EmergencyAscend", FloatRun.States(run.Output));
+        }
+    }
+}
