@@ -448,15 +448,16 @@ namespace miniCPF
         static StringBuilder qWriterSB = new StringBuilder(512);
         /// <summary>
         /// Writes a queued record up to and including its first zero byte, so the stored record
-        /// keeps one trailing NUL.
+        /// keeps one trailing NUL; a record that holds no zero byte is written whole.
         /// </summary>
         public static void qWriter(byte[] inArray)
         {
-            logFile.Write(inArray, 0, Array.IndexOf(inArray, (byte)0) + 1);
-            BTConsole.SendLine(sbWrite);
+            int count = Array.IndexOf(inArray, (byte)0) + 1;
+            logFile.Write(inArray, 0, count > 0 ? count : inArray.Length);
 
             qWriterSB.Clear();
             qWriterSB.Append(Encoding.UTF8.GetChars(inArray));
+            BTConsole.SendLine(qWriterSB);
             Debug.Print(qWriterSB.ToString());
         }
 

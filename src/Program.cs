@@ -188,6 +188,7 @@ namespace miniCPF
             Elmo.init(); // Init the Elmo motor controller.
             DGH.init(); // Init the Druck pressure sensor
             MTS.init(); // Init the MTS
+            ADCTimer = new Timer(new TimerCallback(ADCTimerCallback), null, 500, 1000); // Start the CN0254 ADC sampling
             // begin mission execution
             Thread.Sleep(3000); // let things startup
 

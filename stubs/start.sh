@@ -14,7 +14,7 @@ fi
 echo 77 > mts-mm
 echo 3.4753 3.5 0.5 0.4 0.4 0 0 0 > cn0254-volts
 echo 3.59 > dgh-reading
-rm -f COM1 COM2 COM3 console elmo-commands
+rm -f COM1 COM2 COM3 console console.log elmo-commands
 python3 "$top/stubs/serial_devices.py" &
 trap 'kill $!' EXIT
 while [ ! -e COM3 ]; do sleep 0.1; done

@@ -19,8 +19,6 @@ namespace miniCPF.Tests
         public readonly string Folder = Directory.CreateTempSubdirectory("minicpf-").FullName;
         readonly Process program;
         readonly List<string> output = new List<string>();
-        readonly List<string> console = new List<string>();
-        Process consoleReader;
 
         public FloatRun()
         {
@@ -113,26 +111,20 @@ namespace miniCPF.Tests
             WaitFor("Descend");
         }
 
-        public void ReadConsole()
-        {
-            var info = new ProcessStartInfo("cat") { RedirectStandardOutput = true };
-            info.ArgumentList.Add(Path.Combine(Folder, "console"));
-            consoleReader = Start(info, console);
-        }
-
+        // All that the firmware sent on the console.
         public string Console
         {
-            get
-            {
-                lock (console)
-                    return string.Join("\n", console);
-            }
+            get { return File.ReadAllText(Path.Combine(Folder, "console.log")).Replace("\0", ""); }
         }
 
-        public void StopConsole()
+        // Receives an upload on the console with Debian's rx, as the README says.
+        public void ReceiveByXModem(string file)
         {
-            consoleReader.Kill();
-            consoleReader.WaitForExit();
+            var info = new ProcessStartInfo("bash", new[] { "-c", "cat console | rx -c " + file + " > console" }) { WorkingDirectory = Folder, RedirectStandardError = true };
+            using var receiver = Process.Start(info);
+            string messages = receiver.StandardError.ReadToEnd();
+            Assert.True(receiver.WaitForExit(90000), "rx did not end");
+            Assert.True(receiver.ExitCode == 0, messages);
         }
 
         public void Exit()
@@ -141,10 +133,11 @@ namespace miniCPF.Tests
             Assert.True(program.WaitForExit(20000), "the program did not end on EXIT");
         }
 
-        // The log files on the card, oldest first.
+        // The log files on the card, oldest first by the time in their names.
         public string[] LogFiles()
         {
-            return Directory.GetFiles(Path.Combine(Folder, "SD")).OrderBy(File.GetLastWriteTimeUtc).ToArray();
+            return Directory.GetFiles(Path.Combine(Folder, "SD"))
+                .OrderBy(file => DateTime.ParseExact(Path.GetFileName(file).TrimStart('\\'), "yyyy-M-d'T'H-m-s", CultureInfo.InvariantCulture)).ToArray();
         }
 
         public string Log(int file = 0)
@@ -178,8 +171,6 @@ namespace miniCPF.Tests
 
         public void Dispose()
         {
-            if (consoleReader != null && !consoleReader.HasExited)
-                consoleReader.Kill();
             if (!program.HasExited)
                 program.Kill(true);
             program.WaitForExit();

@@ -33,6 +33,11 @@ namespace miniCPF.Tests
             Assert.Matches(@"\tSOSetBellows    \tCPF State,depthTableNum = 0,", log);
             Assert.Matches(@"\tExit            \tCPF State,[^\n]*\n$", log);
             Assert.Equal(0, run.JogVelocities()[0]);
+            // Queued records reach the log file whole, and the console echoes each record itself.
+            Assert.Contains("\tInitialize      \tState Entry", log);
+            Assert.Contains("\tSOSetBellows    \tNormal state exit", log);
+            Assert.Contains("\tInitialize      \tState Entry", run.Console);
+            Assert.Contains("\tPlatVel/Depth PID K = 80  0.6\t", run.Console);
         }
     }
 
@@ -82,10 +87,81 @@ namespace miniCPF.Tests
         }
     }
 
+    public class AscendTests
+    {
+        [Fact]
+        public void AfterTheDescendParkTheFloatAscends_AndTheSurfaceStartsTheNextProfile()
+        {
+            using var run = new FloatRun();
+            run.ReachDescend();
+            run.Set("dgh-reading", "14.42"); // pressure 7.0: park there for the table's 5 min
+            int park = run.WaitFor("Starting park period = 00:05:00");
+            int ascend = run.WaitFor("ASCEND STATEENTRY", 360, park);
+            // Below the ascend table's first depth (4): up at the table's speed.
+            run.WaitFor(line => line.Contains("Ascend          \tVel PID Values") && line.Split('\t')[25] == "0.050000", 10, ascend, "the PID going up");
+            run.Set("dgh-reading", "3.59"); // at the surface
+            run.Bellows(77);
+            int next = run.WaitFor("Initialize      \tState Entry", 10, ascend);
+            int surface = run.WaitFor("SurfaceOps      \tCPF State", 30, next);
+            // The next profile skips PreMissionDelay and waits in SurfaceOps for GO.
+            int waiting = run.WaitFor("SurfaceOps      \tCPF State", 10, surface + 30);
+            Assert.DoesNotContain(run.Output.Skip(next).Take(waiting - next), line => line.Contains("PreMissionDelay") || line.Contains("ABSetBellows"));
+            run.Send("GO");
+            run.WaitFor("ABSetBellows", 10, waiting);
+            run.Exit();
+            Assert.Contains("\tDescend         \tExiting Park Period", run.Log());
+        }
+    }
+
+    public class BottomTests
+    {
+        [Fact]
+        public void StillPressureOver10InDescendStopsTheMotorAndAnchors()
+        {
+            using var run = new FloatRun();
+            run.ReachDescend();
+            run.Set("dgh-reading", "22.156"); // pressure 12.0
+            int bottom = run.WaitFor("Bottom detected based on pressure variance value", 20);
+            // The whole 7-sample window at 12 before the variance is small enough.
+            string[] record = run.Output.Take(bottom).Last(line => line.Contains("DGH Message")).Split('\t');
+            Assert.Equal(12.0, double.Parse(record[23]), 2);
+            Assert.InRange(double.Parse(record[24]), -0.01, 0.01);
+            run.WaitFor("Anchor          \tCPF State,depthTableNum = 0,,,,,,MotorStopped,", 5, bottom);
+            run.Exit();
+        }
+    }
+
+    public class UploadTests
+    {
+        [Fact]
+        public void UpengrSendsTheClosedLogFileByXModem_AndFailsWithoutAReceiver()
+        {
+            using var run = new FloatRun();
+            run.WaitFor("SurfaceOps", 40);
+            run.Send("UPENGR");
+            run.WaitFor("Uploading Data File");
+            run.ReceiveByXModem("upload.log");
+            FloatRun.WaitUntil(() => run.Console.Contains("File Upload Successful"), 10, "File Upload Successful");
+            byte[] sent = File.ReadAllBytes(run.LogFiles()[0]);
+            byte[] received = File.ReadAllBytes(Path.Combine(run.Folder, "upload.log"));
+            Assert.Equal(sent, received.Take(sent.Length));
+            Assert.All(received.Skip(sent.Length), padding => Assert.Equal(0x1A, padding));
+
+            // Without a receiver the upload fails, and the mission goes on.
+            run.Send("UPENGR");
+            FloatRun.WaitUntil(() => run.Console.Contains("File Upload Failed"), 90, "File Upload Failed");
+            run.WaitFor("CPF State", 10, run.Output.Length);
+            run.Exit();
+            Assert.Contains("\tSurfaceOps      \tUploading Data File", run.Log(1));
+        }
+    }
+
     public class EmergencyTests
     {
         [Theory]
         [InlineData("mts-mm", "65", "Bellows position exceeds limits")]
+        [InlineData("cn0254-volts", "2.94932 3.5 0.5 0.4 0.4 0 0 0", "Bellows position exceeds limits")]
+        [InlineData("cn0254-volts", "3.4753 3.0884 0.5 0.4 0.4 0 0 0", "Battery Bus Voltage below threshold")]
         [InlineData("dgh-reading", "40", "Current depth exceeds max pressure")]
         public void FaultStopsTheMotorAndHoldsTheBellowsInEmergencyAscend(string reading, string value, string fault)
         {

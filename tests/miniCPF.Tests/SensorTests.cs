@@ -23,7 +23,7 @@ namespace miniCPF.Tests
         }
 
         [Fact]
-        public void DghFilterFollowsAPressureStep()
+        public void ReadingsAreScaled_AndTheDghFilterFollowsAPressureStep()
         {
             using var run = new FloatRun();
             int steady = run.WaitFor("DGH Message", 30, run.WaitFor("CPF State") + 7);
@@ -38,6 +38,15 @@ namespace miniCPF.Tests
             Assert.Equal(-d, Field(after, 21), 5);
             Assert.Equal(p0 + d / 7, Field(after, 23), 5);
             Assert.Equal(d * d / 7, Field(after, 24), 5);
+
+            // The CN0254 channels: bellows mm, battery bus volts and amps, 12 V and 3.3 V amps.
+            int scan = run.WaitFor("CN0254 Message", 5, step);
+            string[] adc = run.Output[scan].Split('\t');
+            Assert.Equal(3.4753 * 22.8125 - 2.28125, Field(adc, 5), 2);
+            Assert.Equal(3.5 * 9.304 - 1.734, Field(adc, 6), 2);
+            Assert.Equal(0.5 * 1.6956 - 0.0794, Field(adc, 33), 2);
+            Assert.Equal(1.0, Field(adc, 34), 2);
+            Assert.Equal(1.0, Field(adc, 35), 2);
             run.Exit();
         }
 
