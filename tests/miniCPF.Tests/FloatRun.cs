@@ -15,18 +15,25 @@ namespace miniCPF.Tests
     // log files on the card and the Elmo's commands.
     sealed class FloatRun : IDisposable
     {
-        public static readonly string Top = FindTop();
+        static readonly string top = FindTop();
         public readonly string Folder = Directory.CreateTempSubdirectory("minicpf-").FullName;
-        readonly Process program;
+        readonly Process program = new Process();
         readonly List<string> output = new List<string>();
 
         public FloatRun()
         {
-            var start = new ProcessStartInfo("bash") { RedirectStandardOutput = true };
-            start.ArgumentList.Add(Path.Combine(Top, "stubs", "start.sh"));
-            start.ArgumentList.Add(Folder);
-            start.Environment["MINICPF_DLL"] = typeof(Program).Assembly.Location;
-            program = Start(start, output);
+            program.StartInfo = new ProcessStartInfo("bash") { RedirectStandardOutput = true };
+            program.StartInfo.ArgumentList.Add(Path.Combine(top, "stubs", "start.sh"));
+            program.StartInfo.ArgumentList.Add(Folder);
+            program.StartInfo.Environment["MINICPF_DLL"] = typeof(Program).Assembly.Location;
+            program.OutputDataReceived += (sender, e) =>
+            {
+                if (e.Data != null)
+                    lock (output)
+                        output.Add(e.Data.Replace("\0", ""));
+            };
+            program.Start();
+            program.BeginOutputReadLine();
             WaitUntil(() => File.Exists(Path.Combine(Folder, "console")), 20, "the console link");
         }
 
@@ -36,20 +43,6 @@ namespace miniCPF.Tests
             while (!File.Exists(Path.Combine(top, "stubs", "start.sh")))
                 top = Path.GetDirectoryName(top);
             return top;
-        }
-
-        static Process Start(ProcessStartInfo info, List<string> lines)
-        {
-            var process = new Process { StartInfo = info };
-            process.OutputDataReceived += (sender, e) =>
-            {
-                if (e.Data != null)
-                    lock (lines)
-                        lines.Add(e.Data.Replace("\0", ""));
-            };
-            process.Start();
-            process.BeginOutputReadLine();
-            return process;
         }
 
         public static void WaitUntil(Func<bool> done, int seconds, string what)

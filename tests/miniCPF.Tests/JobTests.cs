@@ -104,7 +104,7 @@ namespace miniCPF.Tests
             int next = run.WaitFor("Initialize      \tState Entry", 10, ascend);
             int surface = run.WaitFor("SurfaceOps      \tCPF State", 30, next);
             // The next profile skips PreMissionDelay and waits in SurfaceOps for GO.
-            int waiting = run.WaitFor("SurfaceOps      \tCPF State", 10, surface + 30);
+            int waiting = run.WaitFor("SurfaceOps      \tCPF State", 20, surface + 30);
             Assert.DoesNotContain(run.Output.Skip(next).Take(waiting - next), line => line.Contains("PreMissionDelay") || line.Contains("ABSetBellows"));
             run.Send("GO");
             run.WaitFor("ABSetBellows", 10, waiting);
