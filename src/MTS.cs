@@ -34,9 +34,7 @@ namespace miniCPF
         {
             Array.Clear(rxData, 0, rxData.Length);
             MTS_R.WriteRead(txData, rxData);
-            // Queues the shared rxData array itself, so a later sample can overwrite bytes that
-            // are still waiting in the queue.
-            qS.byteArray = rxData;
+            Array.Copy(rxData, qS.byteArray, rxData.Length);
             qS.timeStamp = System.DateTime.Now;
             qS.state = Program.CPFState;
             qS.qRecordType = StructQueue.QRecordType.MTS;

@@ -1,6 +1,7 @@
 using System;
 using System.IO.Ports;
 using System.Collections;
+using System.Runtime.CompilerServices;
 using Microsoft.SPOT;
 using Microsoft.SPOT.Hardware;
 
@@ -65,7 +66,8 @@ namespace miniCPF
             tail = head;
         }
 
-        //add record to queue if queue not full
+        //add record to queue if queue not full; one caller at a time, as each producer locks its own object
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void Enqueue(qStruct inStruct)
         {
             if (!(count < qDepth))
@@ -83,6 +85,7 @@ namespace miniCPF
         }
 
         //returns next record to be processed
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public qStruct Dequeue()
         {
             if (count == 0)
