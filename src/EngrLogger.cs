@@ -94,6 +94,7 @@ namespace miniCPF
         static FileStream logFile;
         static DateTime timeNow;
         static byte[] inArray = new byte[512];
+        static byte[] lineEnd = Encoding.UTF8.GetBytes(Environment.NewLine); // the line end that AppendLine gives write's rows
 
         /// <summary>
         /// Mounts the SD card, opens a new log file, writes the column header, then writes comment
@@ -127,6 +128,7 @@ namespace miniCPF
                 // The byte count is the header's character count, which matches the UTF-8 length
                 // only while the header stays ASCII.
                 logFile.Write(Encoding.UTF8.GetBytes(columnNames.ToString()), 0,columnNames.Length);
+                logFile.Write(lineEnd, 0, lineEnd.Length);
             }
             BTConsole.SendLine(columnNames);
             Debug.Print(columnNames.ToString());
@@ -448,12 +450,14 @@ namespace miniCPF
         static StringBuilder qWriterSB = new StringBuilder(512);
         /// <summary>
         /// Writes a queued record up to and including its first zero byte, so the stored record
-        /// keeps one trailing NUL; a record that holds no zero byte is written whole.
+        /// keeps one trailing NUL; a record that holds no zero byte is written whole and ends its line.
         /// </summary>
         public static void qWriter(byte[] inArray)
         {
             int count = Array.IndexOf(inArray, (byte)0) + 1;
             logFile.Write(inArray, 0, count > 0 ? count : inArray.Length);
+            if (count == 0)
+                logFile.Write(lineEnd, 0, lineEnd.Length);
 
             qWriterSB.Clear();
             qWriterSB.Append(Encoding.UTF8.GetChars(inArray));

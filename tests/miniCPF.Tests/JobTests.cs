@@ -22,6 +22,7 @@ namespace miniCPF.Tests
 
             string log = run.Log();
             Assert.StartsWith("Date\tTime\tState\tComment\tPressure\tBel Pos\tBatt Volt\t", log);
+            Assert.EndsWith("\tBatt Cur\t12V Cur\t3.3V Cur\t", log.Split('\n')[0]);
             Assert.Contains("\tSM Not Running  \tFile Name = SD/\\", log);
             Assert.Contains("\tVolume Total Size:     ", log);
             Assert.Contains("\tPlatVel/Depth PID K = 80  0.6\t", log);
@@ -33,8 +34,9 @@ namespace miniCPF.Tests
             Assert.Matches(@"\tSOSetBellows    \tCPF State,depthTableNum = 0,", log);
             Assert.Matches(@"\tExit            \tCPF State,[^\n]*\n$", log);
             Assert.Equal(0, run.JogVelocities()[0]);
-            // Queued records reach the log file whole, and the console echoes each record itself.
-            Assert.Contains("\tInitialize      \tState Entry", log);
+            // Queued records reach the log file whole, each on a line of its own, and the console
+            // echoes each record itself.
+            Assert.Contains("\tInitialize      \tState Entry\n", log);
             Assert.Contains("\tSOSetBellows    \tNormal state exit", log);
             Assert.Contains("\tInitialize      \tState Entry", run.Console);
             Assert.Contains("\tPlatVel/Depth PID K = 80  0.6\t", run.Console);
