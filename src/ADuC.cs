@@ -80,6 +80,7 @@ namespace miniCPF
             catch
             {
                 Debug.Print("ADuC Read Exception");
+                ADuCPortBytesToRead = 0;
             }
 
 
@@ -115,7 +116,7 @@ namespace miniCPF
                         }
 
                         Array.Clear(ADuCPortInByteArray, 0, ADuCPortInByteArray.Length);
-                        Array.Clear(ADuCPortReadBytes, 0, ADuCPortReadBytes.Length);
+                        Array.Clear(ADuCPortReadBytes, 0, i + 1);
                     }
                     else
                     {

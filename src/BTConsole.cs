@@ -85,6 +85,7 @@ namespace miniCPF
             uploadFileLength = (int)uploadFile.Length;
             DataArray = new byte[uploadFileLength];
             uploadFile.Read(DataArray, 0, uploadFileLength);
+            uploadFile.Close();
 
             consolePort.DataReceived -= new System.IO.Ports.SerialDataReceivedEventHandler(consolePortDataReceived);
             SendLine(sbWaiting);
@@ -131,7 +132,7 @@ namespace miniCPF
             Array.Clear(byteTemp, 0, byteTemp.Length);
             Array.Copy(Encoding.UTF8.GetBytes(sbTemp.ToString()), byteTemp, sbTemp.Length);
 
-            consolePort.Write(byteTemp, 0, byteTemp.Length);
+            consolePort.Write(byteTemp, 0, sbTemp.Length);
         }
 
 
@@ -173,6 +174,7 @@ namespace miniCPF
             catch
             {
                 Debug.Print("Console Read Exception");
+                consolePortBytesToRead = 0;
             }
 
             for (int i = 0; i < consolePortBytesToRead; ++i)
@@ -206,7 +208,7 @@ namespace miniCPF
                          ++messageNum;
 
                          Array.Clear(consolePortInBytes, 0, consolePortInBytes.Length);
-                         Array.Clear(consolePortReadBytes, 0, consolePortReadBytes.Length);
+                         Array.Clear(consolePortReadBytes, 0, i + 1);
                     }
                     else
                     {
@@ -224,6 +226,7 @@ namespace miniCPF
 
         public static void ReceiveFileWhole()
         {
+            DataMemoryStream.SetLength(0);
             XModem.TerminationReasonEnum reasonCode = Modem.Receive(DataMemoryStream);
 
             if (reasonCode == XModem.TerminationReasonEnum.EndOfFile)

@@ -1,6 +1,7 @@
 using System;
 using System.IO.Ports;
 using System.Collections;
+using System.Runtime.CompilerServices;
 using Microsoft.SPOT;
 using Microsoft.SPOT.Hardware;
 
@@ -40,25 +41,30 @@ namespace miniCPF
 
         public int Count { get { return count; } }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void Clear()
         {
             count = 0;
             tail = head;
         }
 
+        // One caller at a time, as each producer locks its own object
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void Enqueue(Byte[] byteArray)
         {
             if (!(count < capacity))
             {
                 throw new InvalidOperationException("Queue is full");
             }
-            // Input longer than 256 bytes throws; shorter input leaves the slot's earlier bytes
-            // after it.
+            // Input longer than 256 bytes throws; the slot is zeroed first, so shorter input
+            // leaves none of the slot's earlier bytes after it.
+            Array.Clear(buffer[head], 0, buffer[head].Length);
             Array.Copy(byteArray, buffer[head], byteArray.Length);
             head = (head + 1) % capacity;
             count++;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public byte[] Dequeue()
         {
             Array.Clear(returnArray, 0, returnArray.Length);
@@ -66,8 +72,7 @@ namespace miniCPF
             {
                 throw new InvalidOperationException("Queue is empty");
             }
-            // Always copies the whole 256-byte slot, so stale tail bytes from a longer earlier
-            // message can come back.
+            // Always copies the whole 256-byte slot: the message, then zeros.
             Array.Copy(buffer[tail], returnArray, buffer[tail].Length);
             tail = (tail + 1) % capacity;
             count--;

@@ -45,7 +45,7 @@ namespace miniCPF
         {
             tockEndTime = System.DateTime.Now;
             timeDiff = tockEndTime - tickStartTime;
-            elapsedMilliseconds = timeDiff.Days*24*3600*1000 + timeDiff.Hours*3600*1000 + timeDiff.Seconds*1000 + timeDiff.Milliseconds;
+            elapsedMilliseconds = timeDiff.Days*24*3600*1000 + timeDiff.Hours*3600*1000 + timeDiff.Minutes*60*1000 + timeDiff.Seconds*1000 + timeDiff.Milliseconds;
 
             sb.Clear();
             sb.Append("Elapsed time (mSec) = ");

@@ -122,6 +122,7 @@ namespace miniCPF
             catch
             {
                 Debug.Print("Optode Port Read Exception");
+                numPortBytes = 0;
             }
 
             for (int i = 0; i < numPortBytes; i++)
@@ -194,11 +195,11 @@ namespace miniCPF
             {
                 accum += filterCoef[filterI] * velFilterDelayLine[filterI];
             }
-            // Sign flipped because the coefficients run newest-first; a pressure rising 1 bar per
-            // 1 s step gives +1.
+            // Sign flipped because the coefficients run newest-first, so the velocity is the
+            // platform's, positive upward: a rising pressure (sinking) gives a negative value.
             DGHLPFResults.LPFVel = -1 * accum / dt;
             // diffVel is one-step back-difference velocity; the sign is older minus newer,
-            // opposite to LPFVel.
+            // the same as LPFVel's.
             DGHLPFResults.diffVel = (velFilterDelayLine[1] - velFilterDelayLine[0]) / dt;
             //  copy LPF velocity into Acceleration Filter array on first sample
             if (initializeFilter)

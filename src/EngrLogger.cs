@@ -401,9 +401,8 @@ namespace miniCPF
             fileName.Append("-");
             fileName.Append(timeNow.Second.ToString());
 
-            // OpenOrCreate does not truncate, so reopening an existing name overwrites that file
-            // from its start.
-            logFile = new FileStream(fileName.ToString(), FileMode.OpenOrCreate, FileAccess.Write);
+            // Append keeps a file already under this name whole, and the new log follows it.
+            logFile = new FileStream(fileName.ToString(), FileMode.Append, FileAccess.Write);
 
             fileOpen = true;
         }

@@ -1132,6 +1132,7 @@ namespace miniCPF
                             // Anchor is started with its own timeout. When that timeout fires, the
                             // Anchor state moves on to DeAnchor.
                             CPFStateTimer.Change(configFile.anchorTimeout, configFile.timeoutDefaultPeriod);
+                            stateEntry = true;
                             CPFState = CPFStates.Anchor;
                         }
                         break;
@@ -1202,7 +1203,7 @@ namespace miniCPF
                         }
                         // This is the same depth limit as the DGH path, applied to SBE41 pressure
                         // so either sensor can force the emergency ascent.
-                        if (lpfResults.LPFPressure > 20) // in case we dive too deep before loss of motor
+                        if (pressure > 20) // in case we dive too deep before loss of motor
                         {
                             Elmo.stopMotor();
                             runPVPID = false;
@@ -1220,6 +1221,7 @@ namespace miniCPF
                             runPVPID = false;
                             runDepthPID = false;
                             CPFStateTimer.Change(configFile.anchorTimeout, configFile.timeoutDefaultPeriod);
+                            stateEntry = true;
                             CPFState = CPFStates.Anchor;
                         }
                         break;

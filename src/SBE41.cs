@@ -84,29 +84,29 @@ namespace miniCPF
                     DR.Write(true);
                     SPM.Write(false);
                     timerState = 1;
-                    SBE41Timer.Change(0, 50);
+                    SBE41Timer.Change(50, 0);
                     break;
                 case 1:
                     DR.Write(false);
                     timerState = 2;
-                    SBE41Timer.Change(0, 150);
+                    SBE41Timer.Change(150, 0);
                     break;
                 case 2:
                     serialTX.Write(false);
                     timerState = 3;
-                    SBE41Timer.Change(0, 150);
+                    SBE41Timer.Change(150, 0);
                     break;
                 case 3:
                     SPM.Write(true);
                     serialTX.Write(true);
                     timerState = 4;
-                    SBE41Timer.Change(0, 50);
+                    SBE41Timer.Change(50, 0);
                     break;
                 case 4:
                     serialTX.Dispose();
                     SBE41Port.Open();
                     timerState = 0;
-                    SBE41Timer.Change(0, 600);
+                    SBE41Timer.Change(600, 0);
                     break;
             } // switch
         }
@@ -195,12 +195,12 @@ namespace miniCPF
 
             sbTemp.Append(Encoding.UTF8.GetChars(pressureBytes));
 
-            // Double.Parse throws on an empty or malformed field, and pressureBytes is not cleared
-            // when that happens.
-            parsedPressure = Double.Parse(sbTemp.ToString());
-
+            // pressureBytes is cleared before the parse, as Double.Parse throws on an empty or
+            // malformed field.
             Array.Clear(pressureBytes, 0, pressureBytes.Length);
             pressureBytesIndex = 0;
+            parsedPressure = Double.Parse(sbTemp.ToString());
+
             return parsedPressure;
         }
     } // class

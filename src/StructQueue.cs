@@ -60,6 +60,7 @@ namespace miniCPF
 
 
         //reset queue
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void Clear()
         {
             count = 0;

@@ -104,6 +104,22 @@ namespace miniCPF.Tests
             WaitFor("Descend");
         }
 
+        // Whether any process holds the file open, by the links in /proc/<pid>/fd.
+        public static bool IsOpen(string file)
+        {
+            foreach (string process in Directory.GetDirectories("/proc"))
+            {
+                try
+                {
+                    if (Directory.GetFiles(Path.Combine(process, "fd")).Any(fd => new FileInfo(fd).LinkTarget == file))
+                        return true;
+                }
+                catch (IOException) { }
+                catch (UnauthorizedAccessException) { }
+            }
+            return false;
+        }
+
         // All that the firmware sent on the console.
         public string Console
         {

@@ -18,6 +18,9 @@ namespace miniCPF.Tests
             run.Send("Hello");
             int hello = run.WaitFor("Processing Console Command: Hello");
             run.WaitFor("CPF State", 10, hello);
+            // Two commands that arrive in one read are both taken.
+            run.Send("Hello\r\n$Again");
+            run.WaitFor("Processing Console Command: Again", 10, hello);
             run.Exit();
 
             string log = run.Log();
@@ -144,6 +147,7 @@ namespace miniCPF.Tests
             run.WaitFor("Uploading Data File");
             run.ReceiveByXModem("upload.log");
             FloatRun.WaitUntil(() => run.Console.Contains("File Upload Successful"), 10, "File Upload Successful");
+            Assert.False(FloatRun.IsOpen(run.LogFiles()[0]), "the uploaded file is still open");
             byte[] sent = File.ReadAllBytes(run.LogFiles()[0]);
             byte[] received = File.ReadAllBytes(Path.Combine(run.Folder, "upload.log"));
             Assert.Equal(sent, received.Take(sent.Length));
