@@ -103,7 +103,7 @@ namespace miniCPF
                         messageNum++;
 
 
-                        if (messageNum % 15 == 0)   // decimate the incoming ADuC transmissions
+                        if (messageNum % configFile.aducEnqueueDecimator == 0)   // decimate the incoming ADuC transmissions
                         {
                             lock (ADuCLock)
                             {

@@ -65,7 +65,7 @@ namespace miniCPF
          *------------------------------------------*/
         public static void OpenConsolePort()
         {
-            qS.byteArray = new byte[512];
+            qS.byteArray = new byte[StructQueue.qRecordWidth];
 
             if (!consolePort.IsOpen)
             {

@@ -93,7 +93,7 @@ namespace miniCPF
             DGHPort.DiscardOutBuffer();
             DGHPort.DataReceived += new SerialDataReceivedEventHandler(DGHPort_DataReceived);
             //  Start DGH sampling every second
-            DGHTimer = new Timer(new TimerCallback(samplePressure), null, 500, 1000);
+            DGHTimer = new Timer(new TimerCallback(samplePressure), null, 500, configFile.DGHSamplePeriod);
             // Allocated after the timer starts; a reply arriving before this line would find a
             // null byteArray.
             qS.byteArray = new byte[StructQueue.qRecordWidth];

@@ -162,9 +162,9 @@ namespace miniCPF
 
             sbTemp.Clear();
             sbTemp.Append("PlatVel/Depth PID K = ");
-            sbTemp.Append((80.0).ToString());
+            sbTemp.Append(configFile.KPlatVel.ToString());
             sbTemp.Append("  ");
-            sbTemp.Append((0.6).ToString());
+            sbTemp.Append(configFile.KDepth.ToString());
             lock (loggerLock)
             {
                 write(EngrLogger.ColumnNums.comment, getPrefix(sbTemp));
@@ -172,9 +172,9 @@ namespace miniCPF
 
             sbTemp.Clear();
             sbTemp.Append("PlatVel/Depth PID Ti = ");
-            sbTemp.Append((50000.0).ToString());
+            sbTemp.Append(configFile.TiPlatVel.ToString());
             sbTemp.Append("  ");
-            sbTemp.Append((1e6).ToString());
+            sbTemp.Append(configFile.TiDepth.ToString());
             lock (loggerLock)
             {
                 write(EngrLogger.ColumnNums.comment, getPrefix(sbTemp));
@@ -182,9 +182,9 @@ namespace miniCPF
 
             sbTemp.Clear();
             sbTemp.Append("PlatVel/Depth PID Td = ");
-            sbTemp.Append((10.1).ToString());
+            sbTemp.Append(configFile.TdPlatVel.ToString());
             sbTemp.Append("  ");
-            sbTemp.Append((0.2).ToString());
+            sbTemp.Append(configFile.TdDepth.ToString());
             lock (loggerLock)
             {
                 write(EngrLogger.ColumnNums.comment, getPrefix(sbTemp));
@@ -192,9 +192,9 @@ namespace miniCPF
 
             sbTemp.Clear();
             sbTemp.Append("PlatVel/Depth PID Tf = ");
-            sbTemp.Append((1.59).ToString());
+            sbTemp.Append(configFile.TfPlatVel.ToString());
             sbTemp.Append("  ");
-            sbTemp.Append((2.0).ToString());
+            sbTemp.Append(configFile.TfDepth.ToString());
             lock (loggerLock)
             {
                 write(EngrLogger.ColumnNums.comment, getPrefix(sbTemp));
@@ -202,9 +202,9 @@ namespace miniCPF
 
             sbTemp.Clear();
             sbTemp.Append("PlatVel/Depth PID Tt = ");
-            sbTemp.Append((100.0).ToString());
+            sbTemp.Append(configFile.TtPlatVel.ToString());
             sbTemp.Append("  ");
-            sbTemp.Append((1e6).ToString());
+            sbTemp.Append(configFile.TtDepth.ToString());
             lock (loggerLock)
             {
                 write(EngrLogger.ColumnNums.comment, getPrefix(sbTemp));
@@ -212,9 +212,9 @@ namespace miniCPF
 
             sbTemp.Clear();
             sbTemp.Append("PlatVel/Depth PID B = ");
-            sbTemp.Append((1.0).ToString());
+            sbTemp.Append(configFile.BPlatVel.ToString());
             sbTemp.Append("  ");
-            sbTemp.Append((1.0).ToString());
+            sbTemp.Append(configFile.BDepth.ToString());
             lock (loggerLock)
             {
                 write(EngrLogger.ColumnNums.comment, getPrefix(sbTemp));
@@ -222,9 +222,9 @@ namespace miniCPF
 
             sbTemp.Clear();
             sbTemp.Append("PlatVel/Depth PID uLow = ");
-            sbTemp.Append((-50.0).ToString());
+            sbTemp.Append(configFile.uLowPlatVel.ToString());
             sbTemp.Append("  ");
-            sbTemp.Append((-50.0).ToString());
+            sbTemp.Append(configFile.uLowDepth.ToString());
             lock (loggerLock)
             {
                 write(EngrLogger.ColumnNums.comment, getPrefix(sbTemp));
@@ -232,9 +232,9 @@ namespace miniCPF
 
             sbTemp.Clear();
             sbTemp.Append("PlatVel/Depth PID uHigh = ");
-            sbTemp.Append((50.0).ToString());
+            sbTemp.Append(configFile.uHighPlatVel.ToString());
             sbTemp.Append("  ");
-            sbTemp.Append((50.0).ToString());
+            sbTemp.Append(configFile.uHighDepth.ToString());
             lock (loggerLock)
             {
                 write(EngrLogger.ColumnNums.comment, getPrefix(sbTemp));
@@ -242,9 +242,9 @@ namespace miniCPF
 
             sbTemp.Clear();
             sbTemp.Append("PlatVel/Depth PID h = ");
-            sbTemp.Append((1.0).ToString());
+            sbTemp.Append(configFile.hPlatVel.ToString());
             sbTemp.Append("  ");
-            sbTemp.Append((1.0).ToString());
+            sbTemp.Append(configFile.hDepth.ToString());
             lock (loggerLock)
             {
                 write(EngrLogger.ColumnNums.comment, getPrefix(sbTemp));

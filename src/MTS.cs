@@ -27,8 +27,8 @@ namespace miniCPF
 
         public static void init()
         {
-            MTSTimer = new Timer(sampleMTS, null, 500, 1000);
-            qS.byteArray = new byte[512];
+            MTSTimer = new Timer(sampleMTS, null, 500, configFile.MTSSamplePeriod);
+            qS.byteArray = new byte[StructQueue.qRecordWidth];
         }
         public static void sampleMTS(object sender)
         {

@@ -115,8 +115,8 @@ namespace miniCPF
         /// Inner and outer band half-widths around the depth set point. Each table point resets
         /// them to 0.75 and 2.0.
         /// </summary>
-        private static double IB = 0.75d;
-        private static double OB = 2.0d;
+        private static double IB = configFile.IB;
+        private static double OB = configFile.OB;
 
         public static int depthTableNum = -1;
         private static int profileNum = 0;
@@ -165,7 +165,7 @@ namespace miniCPF
         private static byte[] returnedByteArray = new byte[512];
         private static StringBuilder returnedSB = new StringBuilder(512);
 
-        private static StructQueue.qStruct ADCQStruct = new StructQueue.qStruct() { byteArray = new byte[512], qRecordType = StructQueue.QRecordType.CN0254 };
+        private static StructQueue.qStruct ADCQStruct = new StructQueue.qStruct() { byteArray = new byte[StructQueue.qRecordWidth], qRecordType = StructQueue.QRecordType.CN0254 };
         private static object ADCTimerLock = new object();
         private static Timer ADCTimer;
 
@@ -334,14 +334,14 @@ namespace miniCPF
                         {
                             if (!Elmo.retracting)
                             {
-                                Elmo.retractBellows(40000);
+                                Elmo.retractBellows(configFile.SOSetBellowsJV);
                             }
                         }
                         else if (bellowsPosition < 76.5)
                         {
                             if (!Elmo.extending)
                             {
-                                Elmo.extendBellows(40000);
+                                Elmo.extendBellows(configFile.SOSetBellowsJV);
                             }
                         }
                         else
@@ -452,18 +452,18 @@ namespace miniCPF
                         }
                         // Ballast window of 72.15 to 72.65, with the same
                         // one-command-per-direction rule as the surface setting.
-                        if (bellowsPosition > (72.4+0.25)) // desire 72.4 +- 0.25 but sometimes we drift right above it
+                        if (bellowsPosition > (configFile.ABSetBellowsPosition + 0.25)) // desire 72.4 +- 0.25 but sometimes we drift right above it
                         {
                             if (!Elmo.retracting)
                             {
-                                Elmo.retractBellows(20000);
+                                Elmo.retractBellows(configFile.ABSetBellowsJV);
                             }
                         }
-                        else if (bellowsPosition < (72.4 - 0.25))
+                        else if (bellowsPosition < (configFile.ABSetBellowsPosition - 0.25))
                         {
                             if (!Elmo.extending)
                             {
-                                Elmo.extendBellows(20000);
+                                Elmo.extendBellows(configFile.ABSetBellowsJV);
                             }
                         }
                         else
@@ -493,14 +493,14 @@ namespace miniCPF
                         // Retracts slowly while the float is still at the surface. The first
                         // reading of 0.1 or more stops the motor and starts Descend. NaN matches
                         // neither test, so only the timeout leaves this state in that case.
-                        if (pressure < .1)
+                        if (pressure < configFile.ABDepthThreshold)
                         {
                             if (!Elmo.retracting)
                             {
-                                Elmo.retractBellows(1000);
+                                Elmo.retractBellows(configFile.ABRetractJV);
                             }                           
                         }
-                        if (pressure >= .1)
+                        if (pressure >= configFile.ABDepthThreshold)
                         {
                             Elmo.stopMotor();
                             stateEntry = true;
@@ -541,8 +541,8 @@ namespace miniCPF
                         {
                             DepthSetPoint = MissionConfigFile.descendTable[depthTableNum].depth;
                             parkTime = MissionConfigFile.descendTable[depthTableNum].parkTime;
-                            IB = 0.75d; // inner bounds
-                            OB = 2.0d; // outer bounds
+                            IB = configFile.IB; // inner bounds
+                            OB = configFile.OB; // outer bounds
                         }
                         else // final depthtable point reached
                         {
@@ -565,7 +565,7 @@ namespace miniCPF
                             case VelStates.downSlow:
                                 // Slow approach speed of 0.010 downward, used in the band just
                                 // outside the inner bounds.
-                                PVSetPoint = -1.0d * Math.Abs(.010d); // maintain slow rate
+                                PVSetPoint = -1.0d * Math.Abs(configFile.approachVel); // maintain slow rate
                                 runPVPID = true;
                                 break; 
                             case VelStates.stop: // set on exit from IB
@@ -573,7 +573,7 @@ namespace miniCPF
                                 runPVPID = true;
                                 break;
                             case VelStates.upSlow:
-                                PVSetPoint = Math.Abs(.010d);
+                                PVSetPoint = Math.Abs(configFile.approachVel);
                                 runPVPID = true;
                                 break;
                             case VelStates.up:
@@ -724,8 +724,8 @@ namespace miniCPF
                         {
                             DepthSetPoint = MissionConfigFile.ascendTable[depthTableNum].depth;
                             parkTime = MissionConfigFile.ascendTable[depthTableNum].parkTime;
-                            IB = 0.75d; // inner bounds
-                            OB = 2.0d; // outer bounds
+                            IB = configFile.IB; // inner bounds
+                            OB = configFile.OB; // outer bounds
                         }
                         // At the last ascend point IB and OB are 0. With zero-width bands only the
                         // down, up and sample tests can match, so no park is attempted there.
@@ -745,7 +745,7 @@ namespace miniCPF
                                 runPVPID = true;
                                 break;
                             case VelStates.downSlow:
-                                PVSetPoint = -1.0d * Math.Abs(.010d); // maintain slow rate
+                                PVSetPoint = -1.0d * Math.Abs(configFile.approachVel); // maintain slow rate
                                 runPVPID = true;
                                 break;
                             case VelStates.stop: // set on exit from IB
@@ -753,7 +753,7 @@ namespace miniCPF
                                 runPVPID = true;
                                 break;
                             case VelStates.upSlow:
-                                PVSetPoint = Math.Abs(.010d);
+                                PVSetPoint = Math.Abs(configFile.approachVel);
                                 runPVPID = true;
                                 break;
                             case VelStates.up:
@@ -865,7 +865,7 @@ namespace miniCPF
                             VelState = VelStates.up;
                         }
                         // near the surface, exit as if we timed out because we don't care to get velocities near the surface right now
-                        if (pressure < 0.35d)
+                        if (pressure < configFile.surfacePressure)
                         {
                             MovingState = MovingStates.exitAscend;
                             Elmo.stopMotor();
@@ -910,9 +910,9 @@ namespace miniCPF
                             // Extends once on entry and then waits for lift-off, which is a
                             // filtered velocity of 0.02 or more. The motor is stopped before
                             // switching to Ascend.
-                            Elmo.extendBellows(10000);
+                            Elmo.extendBellows(configFile.deanchorJV);
                         }
-                        if (lpfResults.LPFVel >= 0.02)
+                        if (lpfResults.LPFVel >= configFile.deanchorVelocityThreshold)
                         {
                             Elmo.stopMotor();
                             stateEntry = true;
@@ -955,11 +955,11 @@ namespace miniCPF
                         // do not use PID during EmergencyAscend
                         if (bellowsPosition < 99.0d)
                         {
-                            if (!Elmo.extending) Elmo.extendBellows(40000);
+                            if (!Elmo.extending) Elmo.extendBellows(configFile.EAJV);
                         }
                         else if (bellowsPosition > 101.0d)
                         {
-                            if (!Elmo.retracting) Elmo.retractBellows(40000);
+                            if (!Elmo.retracting) Elmo.retractBellows(configFile.EAJV);
                         }
                         else
                         {
@@ -969,7 +969,7 @@ namespace miniCPF
                         // repeats every EASendPeriod, measured from the last send.
                         if (!EAOnSurface) // send message about vehicle position on surface using "gps" string and as SBD message.
                         {
-                            if (pressure <= .35d) // at the surface
+                            if (pressure <= configFile.surfacePressure) // at the surface
                             {
                                 Iridium.sendPositionSBD();
                                 EALastSendTime = Utility.GetMachineTime();
@@ -1004,7 +1004,7 @@ namespace miniCPF
                 writeSystemStateMessage(); // write comment containg outer value of state machine and pertinent variable values.
                 // Paces the outer state machine to at most one pass per second after queue
                 // processing and logging.
-                Thread.Sleep(1000); // this puts the control loop at 1 hz if outer statemachine iterates faster
+                Thread.Sleep(configFile.SMSleepPeriod); // this puts the control loop at 1 hz if outer statemachine iterates faster
             }	// This ends the outermost statemachine loop and the mission.
             #endregion MAIN_LOOP
 
@@ -1110,7 +1110,7 @@ namespace miniCPF
                         // the mission tables. When it trips, the motor stops, both PIDs stop, and
                         // the state is forced to EmergencyAscend. The main loop acts on that state
                         // on its next pass.
-                        if (lpfResults.LPFPressure > 20) // in case we dive too deep before loss of motor
+                        if (lpfResults.LPFPressure > configFile.maxPressure) // in case we dive too deep before loss of motor
                         {
                             Elmo.stopMotor();
                             runPVPID = false;
@@ -1123,7 +1123,7 @@ namespace miniCPF
                         // variance (strictly between -0.01 and 0.01), more than 10 on the pressure
                         // reading, and the Descend state. A still float in mid-water during Ascend
                         // or a park outside Descend does not trigger an anchor.
-                        if ((lpfResults.pressureVariance > -0.01 && lpfResults.pressureVariance < 0.01) && pressure > 10 && CPFState == CPFStates.Descend) // we are at the bottom, could add a time window here too
+                        if ((lpfResults.pressureVariance > -0.01 && lpfResults.pressureVariance < 0.01) && pressure > configFile.anchorPressureMinimum && CPFState == CPFStates.Descend) // we are at the bottom, could add a time window here too
                         {
                             EngrLogger.write(EngrLogger.ColumnNums.comment, EngrLogger.getPrefix(BottomDetect));
                             Elmo.stopMotor();
@@ -1203,7 +1203,7 @@ namespace miniCPF
                         }
                         // This is the same depth limit as the DGH path, applied to SBE41 pressure
                         // so either sensor can force the emergency ascent.
-                        if (pressure > 20) // in case we dive too deep before loss of motor
+                        if (pressure > configFile.maxPressure) // in case we dive too deep before loss of motor
                         {
                             Elmo.stopMotor();
                             runPVPID = false;
@@ -1214,7 +1214,7 @@ namespace miniCPF
                         }
                         // This is the same bottom test as the DGH path. It uses the filter results
                         // already held in lpfResults, because this branch does not refilter.
-                        if ((lpfResults.pressureVariance > -0.01 && lpfResults.pressureVariance < 0.01) && pressure > 10 && CPFState == CPFStates.Descend) // we are at the bottom, could add a time window here too
+                        if ((lpfResults.pressureVariance > -0.01 && lpfResults.pressureVariance < 0.01) && pressure > configFile.anchorPressureMinimum && CPFState == CPFStates.Descend) // we are at the bottom, could add a time window here too
                         {
                             EngrLogger.write(EngrLogger.ColumnNums.comment, EngrLogger.getPrefix(BottomDetect));
                             Elmo.stopMotor();
@@ -1240,7 +1240,7 @@ namespace miniCPF
                         {
                             // The allowed bellows range is 68 to 110 inclusive. The
                             // EmergencyAscend target band of 99 to 101 lies inside it.
-                            if (bellowsPosition > 110 || bellowsPosition < 68)
+                            if (bellowsPosition > configFile.maxBellowsPosition || bellowsPosition < configFile.minBellowsPosition)
                             {
                                 Elmo.stopMotor();
                                 CPFStateTimer = null;
@@ -1260,18 +1260,18 @@ namespace miniCPF
                         // example, 4.0 V gives 4.0 * 22.8125 - 2.28125 = 88.97. The fault check
                         // below only accepts 68 to 110, which is about 3.08 V to 4.92 V on this
                         // channel.
-                        bellowsPosition = CN0254Volts[0] * 22.8125d + -2.28125d;
+                        bellowsPosition = CN0254Volts[0] * configFile.cn0254CH0Scale + configFile.cn0254CH0Offset;
                         // Battery bus volts from the second channel. For example, 4.0 V gives 4.0
                         // * 9.304 - 1.734 = 35.48 V. The 28.0 V emergency threshold below is
                         // reached at about (28 + 1.734) / 9.304 = 3.20 V on this channel.
-                        batteryBusVolts = CN0254Volts[1] * 9.304d + -1.734d;
+                        batteryBusVolts = CN0254Volts[1] * configFile.cn0254CH1Scale + configFile.cn0254CH1Offset;
                         // Battery discharge current. For example, 1.0 V gives 1.0 * 1.6956 -
                         // 0.0794 = 1.616 A.
-                        batteryBusAmps = CN0254Volts[2] * 1.6956d + -.0794d;
+                        batteryBusAmps = CN0254Volts[2] * configFile.cn0254CH2Scale + configFile.cn0254CH2Offset;
                         // The 12 V and 3.3 V rail currents scale at 2.5 A per volt with no offset,
                         // so 0.4 V gives 1.0 A.
-                        amps12V = CN0254Volts[3] * 2.5d + 0d;
-                        amps33V = CN0254Volts[4] * 2.5d + 0d;
+                        amps12V = CN0254Volts[3] * configFile.cn0254CH3Scale + configFile.cn0254CH3Offset;
+                        amps33V = CN0254Volts[4] * configFile.cn0254CH4Scale + configFile.cn0254CH4Offset;
                         if (verbosityLevel > 2)
                         {
                             returnedSB = EngrLogger.formatRecord(
@@ -1291,7 +1291,7 @@ namespace miniCPF
                         if (!(CPFState == CPFStates.EmergencyAscend))
                         {
                             // if the bp exceeds the safe range, switch to emergencyAscend so we reel in the cable and state still?
-                            if (bellowsPosition > 110 || bellowsPosition < 68)
+                            if (bellowsPosition > configFile.maxBellowsPosition || bellowsPosition < configFile.minBellowsPosition)
                             {
                                 Elmo.stopMotor();
                                 CPFStateTimer = null;
@@ -1302,7 +1302,7 @@ namespace miniCPF
                             }
                             // A bus under 28.0 V aborts the mission. Because NaN compares false, a
                             // reading that has not been set does not trip this check.
-                            if (batteryBusVolts < 28.0)
+                            if (batteryBusVolts < configFile.minBatteryBusVolts)
                             {
                                 Elmo.stopMotor();
                                 CPFStateTimer = null;

@@ -60,13 +60,13 @@ namespace miniCPF
             SBE41Port.WriteTimeout = 20;
             SBE41Port.Open();
 
-            qS.byteArray = new byte[512];
+            qS.byteArray = new byte[StructQueue.qRecordWidth];
 
             //SBE41 hardware config
             DR.Write(false);
             SPM.Write(true);
 
-            SBE41Timer = new Timer(SBE41TimerCallback, null, 500, 1000); 
+            SBE41Timer = new Timer(SBE41TimerCallback, null, 500, configFile.SBE41SamplePeriod); 
         }
         /// <summary>
         /// Five-step cycle: close the port, drive the TX pin as GPIO and pulse DR, SPM and TX, then
