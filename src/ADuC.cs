@@ -175,7 +175,7 @@ namespace miniCPF
 
                     for (parserJ = 0; parserJ < lastByte; ++parserJ)
                     {
-                        accum += (parserField[parserJ] - (int)'0') * Math.Pow(10, (decimalPtIndex-parserJ));
+                        accum += (parserField[parserJ] - '0') * Math.Pow(10, (decimalPtIndex-parserJ));
                     }
 
                     accum = fieldSign * accum;

@@ -8,8 +8,8 @@ namespace miniCPF
     /// </summary>
     class CN0254
     {
-        static SPI.Configuration CN2054Config = new SPI.Configuration(Pin.GPIO_Pin18, false, 100, 100, false, true, 1000, SPI.SPI_module.SPI2);
-        static SPI CN2054spi = new SPI(CN2054Config);
+        static SPI.Configuration CN0254Config = new SPI.Configuration(Pin.GPIO_Pin18, false, 100, 100, false, true, 1000, SPI.SPI_module.SPI2);
+        static SPI CN0254spi = new SPI(CN0254Config);
         static ushort[] txData = new ushort[1];
         static ushort[] rxData = new ushort[1];
         static ushort[] configWord = new ushort[8];
@@ -49,7 +49,7 @@ namespace miniCPF
                 // averages means 12 transfers per channel with 10 kept.
                 for (int j = 0; j < numAverages + numBogusChannels; j++)
                 {
-                    CN2054spi.WriteRead(txData, rxData);
+                    CN0254spi.WriteRead(txData, rxData);
 
                     if (j > numBogusChannels - 1)
                     {

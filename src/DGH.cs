@@ -230,7 +230,7 @@ namespace miniCPF
             pressureAverage = sx1 / numCoef;
             // Sample variance over 7 points: (n*sum(x^2) - (sum x)^2) / (n(n-1)); rounding can
             // make it slightly negative when readings are almost equal.
-            pressureVariance = ((double)numCoef * sx2 - sx1 * sx1) / (numCoef * (numCoef - 1));
+            pressureVariance = (numCoef * sx2 - sx1 * sx1) / (numCoef * (numCoef - 1));
             DGHLPFResults.pressureAverage = pressureAverage; 
             DGHLPFResults.pressureVariance = pressureVariance;
 

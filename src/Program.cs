@@ -128,8 +128,8 @@ namespace miniCPF
         /// </summary>
         public static StringBuilder[] sbStateNames = new StringBuilder[(int)CPFStates.lastState + 1];
         /// <summary>
-        /// Six and eight slots match the VelStates and MovingStates enum counts used as indexes at
-        /// 1255 and 1257.
+        /// Six and eight slots match the VelStates and MovingStates enum counts used as indexes in
+        /// writeSystemStateMessage.
         /// </summary>
         public static StringBuilder[] VelStateNames = new StringBuilder[6];
         public static StringBuilder[] MovingStateNames = new StringBuilder[8];
